@@ -1,0 +1,7 @@
+using System.Collections.Generic;
+
+namespace NFeServices.Application
+{
+    public class CertificateProperties : List<CertificateProperty>
+    { }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace NFeServices.Application
+{
+    class SefazException : Exception
+    {
+        public new string Message { get; set; }
+
+        public SefazException(string message, Exception innerException)
+        {
+            this.Message = message;
+        }
+    }
+}

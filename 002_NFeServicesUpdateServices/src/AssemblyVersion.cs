@@ -1,0 +1,54 @@
+using System;
+using System.Threading;
+
+namespace NFeServices.UpdateServices
+{
+    /// <summary>
+    /// Holds an assembly identifier and its four-part version string, optionally prefixed with
+    /// "V.".
+    /// </summary>
+    public class AssemblyVersion
+    {
+        public string AssemblyID
+        {
+            get;
+            set;
+        }
+        public string Version
+        {
+            get;
+            set;
+        }
+        /// <summary>
+        /// True only when this instance's version is strictly greater than the given one; equal
+        /// versions return false.
+        /// </summary>
+        public bool isVersionNewer(string version)
+        {
+            string str = version.Replace("V.", "");
+            string str2 = this.Version.Replace("V.", "");
+            return this.getVersionAsDecimal(str2) > this.getVersionAsDecimal(str);
+        }
+        private decimal getVersionAsDecimal(string version)
+        {
+            string[] array = version.Split(new char[]
+			{
+				'.'
+			});
+            // Anything other than exactly four dot-separated parts throws, including an empty
+            // string.
+            if (array.Length != 4)
+            {
+                throw new Exception("Formato da versão incorreto.");
+            }
+            return decimal.Parse(string.Format("{0}{4}{1}{2}{3}", new object[]
+			{
+				array[0],
+				array[1],
+				array[2],
+				array[3],
+				Thread.CurrentThread.CurrentCulture.NumberFormat.CurrencyDecimalSeparator
+			}));
+        }
+    }
+}

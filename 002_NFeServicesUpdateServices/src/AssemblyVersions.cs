@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace NFeServices.UpdateServices
+{
+	/// <summary>
+	/// List of assembly versions carried by a package descriptor.
+	/// </summary>
+	public class AssemblyVersions : List<AssemblyVersion>
+	{
+	}
+}

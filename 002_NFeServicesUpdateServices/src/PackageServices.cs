@@ -1,0 +1,363 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Packaging;
+using System.Xml;
+using System.Xml.Linq;
+using System.Xml.Serialization;
+
+namespace NFeServices.UpdateServices
+{
+	/// <summary>
+	/// Creates, extracts and inspects compressed update packages built with System.IO.Packaging.
+	/// </summary>
+	public class PackageServices
+	{
+		/// <summary>
+		/// Part name of the descriptor; generatePackage and SaveDescriptor spell the same name
+		/// separately, so keep them in step.
+		/// </summary>
+		private const string PACKAGE_DESCRIPTOR_URI = "/Package.Descriptor";
+		public event FileUnpackedExtractedEventHandler FileExtracted;
+		public event FilePackedExtractedEventHandler FilePacked;
+		/// <summary>
+		/// Runs on a thread-pool thread; the result arrives only through the callback, so pass one
+		/// to see errors.
+		/// </summary>
+		public void generatePackageAsync(string folder, string packageFileName, PackageCreationExtractionDelegate callback, PackageDescriptor descriptor = null)
+		{
+			GeneralPurposeDelegate generalPurposeDelegate = delegate
+			{
+				this.generatePackage(folder, packageFileName, callback, descriptor);
+			};
+			generalPurposeDelegate.BeginInvoke(null, null);
+		}
+		public void extractPackageAsync(string packageFileName, string destinationFolder, PackageCreationExtractionDelegate callback)
+		{
+			GeneralPurposeDelegate generalPurposeDelegate = delegate
+			{
+				this.extractPackage(packageFileName, destinationFolder, callback);
+			};
+			generalPurposeDelegate.BeginInvoke(null, null);
+		}
+		public void generatePackage(string folder, string packageFileName, PackageCreationExtractionDelegate callback)
+		{
+			this.generatePackage(folder, packageFileName, callback, null);
+		}
+		/// <summary>
+		/// Reports through the callback when one is given; otherwise a failure is rethrown to the
+		/// caller.
+		/// </summary>
+		public void generatePackage(string folder, string packageFileName, PackageCreationExtractionDelegate callback, PackageDescriptor descriptor)
+		{
+			try
+			{
+				// Changes the process-wide current directory so the relative "./" paths below
+				// resolve inside the folder.
+				Environment.CurrentDirectory = folder;
+				// An empty or missing folder throws and is reported as failure.
+				string[] files = Directory.GetFiles(".", "*.*", SearchOption.AllDirectories);
+				if (files.Length == 0)
+				{
+					throw new Exception("o diretório informado não existe ou está vazio");
+				}
+				List<string> list = this.translateFileNames(files);
+				if (descriptor != null)
+				{
+					descriptor.FileList = list;
+					// The descriptor is written into the folder before packing, so it lands in the
+					// package and stays on disk.
+					this.SaveDescriptor(folder, descriptor);
+					// Added only if not already present, since a previous descriptor file in the
+					// folder was already listed.
+					if (list.IndexOf("./Package.Descriptor") == -1)
+					{
+						list.Add("./Package.Descriptor");
+					}
+				}
+				this.CreatePackage(list, packageFileName);
+				if (callback != null)
+				{
+					callback(this, new PackageCreationExtractionEventArgs
+					{
+						Success = true
+					});
+					return;
+				}
+			}
+			catch (Exception error)
+			{
+				if (callback != null)
+				{
+					callback(this, new PackageCreationExtractionEventArgs
+					{
+						Success = false,
+						Error = error
+					});
+					return;
+				}
+				throw error;
+			}
+		}
+		/// <summary>
+		/// Every part is written under destinationFolder, keeping its folder layout; existing files
+		/// are overwritten.
+		/// </summary>
+		public void extractPackage(string packageFileName, string destinationFolder, PackageCreationExtractionDelegate callback)
+		{
+			try
+			{
+				using (Package package = Package.Open(packageFileName, FileMode.Open, FileAccess.Read))
+				{
+					DirectoryInfo directoryInfo = Directory.CreateDirectory(destinationFolder);
+					foreach (PackagePart current in package.GetParts())
+					{
+						// CreateFilenameFromUri also creates any subfolder the part needs before
+						// the file is created.
+						string text = Path.Combine(directoryInfo.FullName, this.CreateFilenameFromUri(current.Uri, destinationFolder));
+						using (Stream stream = current.GetStream(FileMode.Open, FileAccess.Read))
+						{
+							using (Stream stream2 = File.Create(text))
+							{
+								byte[] buffer = new byte[4096];
+								int count;
+								while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+								{
+									stream2.Write(buffer, 0, count);
+								}
+							}
+						}
+						if (this.FileExtracted != null)
+						{
+							this.FileExtracted(this, new FileUnpackedExtractedEventArgs
+							{
+								FileName = text
+							});
+						}
+					}
+				}
+				if (callback != null)
+				{
+					callback(this, new PackageCreationExtractionEventArgs
+					{
+						Success = true
+					});
+					return;
+				}
+			}
+			catch (Exception error)
+			{
+				if (callback != null)
+				{
+					callback(this, new PackageCreationExtractionEventArgs
+					{
+						Success = false,
+						Error = error
+					});
+					return;
+				}
+				throw error;
+			}
+		}
+		/// <summary>
+		/// A missing part, or a destination with no folder component, ends in the failure path.
+		/// </summary>
+		public void extractFileFromPackage(string packageFileName, string fileToExtract, string destinationFileName, PackageCreationExtractionDelegate callback)
+		{
+			try
+			{
+				using (Package package = Package.Open(packageFileName, FileMode.Open, FileAccess.Read))
+				{
+					// Part URIs are absolute within the package, so a leading slash is added when
+					// absent.
+					if (!fileToExtract.StartsWith("/"))
+					{
+						fileToExtract = "/" + fileToExtract;
+					}
+					string directoryName = Path.GetDirectoryName(destinationFileName);
+					if (!Directory.Exists(directoryName))
+					{
+						Directory.CreateDirectory(directoryName);
+					}
+					Uri partUri = new Uri(fileToExtract, UriKind.Relative);
+					PackagePart part = package.GetPart(partUri);
+					string text = destinationFileName;
+					using (Stream stream = part.GetStream(FileMode.Open, FileAccess.Read))
+					{
+						using (Stream stream2 = File.Create(text))
+						{
+							byte[] buffer = new byte[4096];
+							int count;
+							while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+							{
+								stream2.Write(buffer, 0, count);
+							}
+						}
+					}
+					if (this.FileExtracted != null)
+					{
+						this.FileExtracted(this, new FileUnpackedExtractedEventArgs
+						{
+							FileName = text
+						});
+					}
+				}
+				if (callback != null)
+				{
+					callback(this, new PackageCreationExtractionEventArgs
+					{
+						Success = true
+					});
+					return;
+				}
+			}
+			catch (Exception error)
+			{
+				if (callback != null)
+				{
+					callback(this, new PackageCreationExtractionEventArgs
+					{
+						Success = false,
+						Error = error
+					});
+					return;
+				}
+				throw error;
+			}
+		}
+		/// <summary>
+		/// The callback turns a failure into an exception, so callers see failure only as a thrown
+		/// error.
+		/// </summary>
+		public void extractPackageDescriptorFile(string packageFileName, string destinationFile)
+		{
+			this.extractFileFromPackage(packageFileName, "/Package.Descriptor", destinationFile, delegate(object s, PackageCreationExtractionEventArgs x)
+			{
+				if (!x.Success)
+				{
+					throw new Exception("falha na extração do descritor do pacote", x.Error);
+				}
+			});
+		}
+		/// <summary>
+		/// Extracts the descriptor to a temporary file, then deserializes it; DTDs and external
+		/// resolution are disabled while reading.
+		/// </summary>
+		public PackageDescriptor getPackageDescriptor(string packageFileName)
+		{
+			string tempFileName = Path.GetTempFileName();
+			this.extractPackageDescriptorFile(packageFileName, tempFileName);
+			XDocument xDocument;
+			using (XmlReader xmlReader = XmlReader.Create(tempFileName, new XmlReaderSettings
+			{
+				DtdProcessing = DtdProcessing.Prohibit,
+				XmlResolver = null
+			}))
+			{
+				xDocument = XDocument.Load(xmlReader);
+			}
+			XmlSerializer xmlSerializer = new XmlSerializer(typeof(PackageDescriptor));
+			return xmlSerializer.Deserialize(xDocument.CreateReader()) as PackageDescriptor;
+		}
+		/// <summary>
+		/// Expects paths relative to the current directory; FileMode.Create replaces any existing
+		/// package file.
+		/// </summary>
+		private void CreatePackage(List<string> files, string packageFileName)
+		{
+			using (Package package = Package.Open(packageFileName, FileMode.Create))
+			{
+				foreach (string current in files)
+				{
+					// CreatePartUri turns "./dir/file" into the part URI "/dir/file".
+					Uri partUri = PackUriHelper.CreatePartUri(new Uri(current, UriKind.Relative));
+					PackagePart part = package.CreatePart(partUri, this.GetMimeType(current), CompressionOption.Maximum);
+					using (FileStream fileStream = new FileStream(current, FileMode.Open, FileAccess.Read))
+					{
+						this.CopyStream(fileStream, part.GetStream());
+						if (this.FilePacked != null)
+						{
+							this.FilePacked(this, new FilePackedExtractedEventArgs
+							{
+								FileName = this.getFullFileName(current)
+							});
+						}
+					}
+				}
+			}
+		}
+		private void CopyStream(Stream source, Stream target)
+		{
+			byte[] array = new byte[4096];
+			int count;
+			while ((count = source.Read(array, 0, 4096)) > 0)
+			{
+				target.Write(array, 0, count);
+			}
+		}
+		private string GetMimeType(string fileName)
+		{
+			return "application/unknown";
+		}
+		/// <summary>
+		/// Converts Windows separators so the paths can form package part URIs.
+		/// </summary>
+		private List<string> translateFileNames(string[] files)
+		{
+			List<string> list = new List<string>();
+			string[] array = files;
+			for (int i = 0; i < array.Length; i++)
+			{
+				string item = array[i];
+				list.Add(item.Replace("\\", "/"));
+			}
+			return list;
+		}
+		private string CreateFilenameFromUri(Uri uri, string baseDirectory)
+		{
+			string uriString = uri.ToString();
+			uriString = uriString.Replace("/", "\\");
+			string text = this.ensurePath(uriString, baseDirectory);
+			return text;
+		}
+		/// <summary>
+		/// Returns the name relative to baseDirectory, without its leading backslash, after making
+		/// sure its folder exists.
+		/// </summary>
+		private string ensurePath(string fileName, string baseDirectory)
+		{
+			if (fileName.StartsWith("\\"))
+			{
+				fileName = fileName.Remove(0, 1);
+			}
+			string path = Path.Combine(baseDirectory, fileName);
+			string directoryName = Path.GetDirectoryName(path);
+			if (!Directory.Exists(directoryName))
+			{
+				Directory.CreateDirectory(directoryName);
+			}
+			return fileName;
+		}
+		private string getFullFileName(string file)
+		{
+			string path = file.Replace("/", "\\");
+			return Path.GetFullPath(path);
+		}
+		private void SaveDescriptor(string folder, PackageDescriptor descriptor)
+		{
+			// Removing the slash gives a plain file name; with the slash Path.Combine would ignore
+			// folder.
+			string text = Path.Combine(folder, "/Package.Descriptor".Replace("/", ""));
+			if (File.Exists(text))
+			{
+				File.Delete(text);
+			}
+			XmlSerializer xmlSerializer = new XmlSerializer(typeof(PackageDescriptor));
+			using (XmlWriter xmlWriter = XmlWriter.Create(text))
+			{
+				xmlSerializer.Serialize(xmlWriter, descriptor);
+				xmlWriter.Close();
+			}
+		}
+	}
+}

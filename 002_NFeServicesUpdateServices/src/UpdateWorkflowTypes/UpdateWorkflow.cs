@@ -1,0 +1,86 @@
+using System;
+
+namespace NFeServices.UpdateServices.UpdateWorkflowTypes
+{
+    /// <summary>
+    /// Runs steps in the order added, starting at the first and following NextStep links.
+    /// </summary>
+    public class UpdateWorkflow
+    {
+        public event StepFinishedDelegate StepFinished;
+        public event WorkflowFinishedDelegate WorkflowFinished;
+        public WorkflowSteps Steps
+        {
+            get;
+            set;
+        }
+        /// <summary>
+        /// Throws when no steps were added; WorkflowFinished is raised only after the last step.
+        /// </summary>
+        public void RunWorkFlow()
+        {
+            if (this.Steps != null && this.Steps.Count > 0)
+            {
+                StepFinishedDelegate stepFinishedDelegate = null;
+                WorkflowStep curStep = this.Steps[0];
+                do
+                {
+                    WorkflowSetpProcessorDelegate stepRunner = curStep.StepRunner;
+                    if (stepFinishedDelegate == null)
+                    {
+                       // One shared callback advances to the next step; a runner that never calls
+                       // it makes the same step run again.
+                       stepFinishedDelegate = delegate(StepFinishedEventArgs e)
+						{
+							if (curStep != null)
+							{
+								curStep = curStep.NextStep;
+							}
+						};
+                    }
+                    // The loop relies on the runner calling the callback before returning; it does
+                    // not wait for steps marked asynchronous.
+                    stepRunner(stepFinishedDelegate, null);
+                }
+                while (curStep != null);
+                if (this.WorkflowFinished != null)
+                {
+                    this.WorkflowFinished(this, null);
+                    return;
+                }
+            }
+            else
+            {
+                throw new Exception("Nenhuma etapa definida para este workflow");
+            }
+        }
+        public void AddStep(string StepDescription, WorkflowSetpProcessorDelegate StepRunner)
+        {
+            this.AddStep(StepDescription, StepRunner, false);
+        }
+        /// <summary>
+        /// Links the new step to the previous last step, keeping the list and the links in the same
+        /// order.
+        /// </summary>
+        public void AddStep(string StepDescription, WorkflowSetpProcessorDelegate StepRunner, bool asyncronous)
+        {
+            if (this.Steps == null)
+            {
+                this.Steps = new WorkflowSteps();
+            }
+            WorkflowStep workflowStep = new WorkflowStep
+            {
+                StepDescription = StepDescription,
+                StepRunner = StepRunner,
+                AsynchronousStep = asyncronous
+            };
+            this.Steps.Add(workflowStep);
+            if (this.Steps.Count > 1)
+            {
+                WorkflowStep workflowStep2 = this.Steps[this.Steps.Count - 2];
+                workflowStep.PreviousStep = workflowStep2;
+                workflowStep2.NextStep = workflowStep;
+            }
+        }
+    }
+}
