@@ -40,7 +40,7 @@ namespace NFeServices.Application
         {
             try
             {
-                string category = @"DocFiscalServices - EvnoLix";
+                string category = @"DocFiscalServices - Contoso";
 
                 STDout.WriteMessage("Inicializando os contadores de performance", MessageTypes.InternalEvent);
 

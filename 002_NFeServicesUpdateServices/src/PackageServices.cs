@@ -269,8 +269,9 @@ namespace NFeServices.UpdateServices
 			{
 				foreach (string current in files)
 				{
-					// CreatePartUri turns "./dir/file" into the part URI "/dir/file".
-					Uri partUri = PackUriHelper.CreatePartUri(new Uri(current, UriKind.Relative));
+					// "./dir/file" becomes the part URI "/dir/file"; the leading dot is dropped first,
+					// since Mono's CreatePartUri would keep it as "/./dir/file".
+					Uri partUri = PackUriHelper.CreatePartUri(new Uri(current.Substring(1), UriKind.Relative));
 					PackagePart part = package.CreatePart(partUri, this.GetMimeType(current), CompressionOption.Maximum);
 					using (FileStream fileStream = new FileStream(current, FileMode.Open, FileAccess.Read))
 					{
