@@ -17,6 +17,7 @@ namespace NFeServices.WindowsApp
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
+            this.DialogResult = false;
         }
 
         private void Button_Click_1(object sender, RoutedEventArgs e)

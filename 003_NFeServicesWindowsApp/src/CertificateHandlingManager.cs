@@ -3,8 +3,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using System.Security.Cryptography.Xml;
 using NFeServices.Application;
-using NFeServices.Application.Exceptions;
-using NFeServices.Application.XmlSignatures;
 
 namespace NFeServices.WindowsApp
 {
@@ -15,7 +13,7 @@ namespace NFeServices.WindowsApp
         /// trace the X.509 chain check, then sign a sample document. Results reach the user only
         /// through messagesHandler; a null cert does nothing and sends no message.
         /// </summary>
-        internal static void OpenCertificate(X509Certificate2 cert, OpenCertificateAsyncMessagesHandler messagesHandler)
+        internal static void OpenCertificate(X509Certificate2 cert, OpenCertificateAsyncMessagesHandler messagesHandler = null)
         {
             if (cert != null)
             {
@@ -26,7 +24,7 @@ namespace NFeServices.WindowsApp
                 try
                 {
                     STDout.WriteMessage(string.Format("abrindo o certificado {0}(SN:{1})  ", certName, serialNumber),
-                        Application.MessageTypes.svcMESSAGE_TYPE_TRACE, null, null, false);
+                        Application.MessageTypes.InternalEvent, null, null, false);
 
                     // The store copy is used from here on, not the passed-in object, so the
                     // signature is made with the store entry matching this serial number.
@@ -36,16 +34,16 @@ namespace NFeServices.WindowsApp
                     try
                     {
                         STDout.WriteMessage("efetuando validação de cadeia X.509 para " + certName,
-                            Application.MessageTypes.svcMESSAGE_TYPE_TRACE, null, null, false);
+                            Application.MessageTypes.InternalEvent, null, null, false);
 
                         string chainValidationText = localCert.Verify() ? "cadeia X.509 VALIDADA para {0}" : "cadeia X.509 NÃO VALIDADA {0}";
                         STDout.WriteMessage(string.Format(chainValidationText, certName), 
-                            Application.MessageTypes.svcMESSAGE_TYPE_TRACE, null, null, false);
+                            Application.MessageTypes.InternalEvent, null, null, false);
                     }
                     catch (Exception ex)
                     {
                         STDout.WriteMessage(string.Format("Falha na validação da cadeia X.509 para{0}: \n{1}", certName, ex.Message),
-                            Application.MessageTypes.svcMESSAGE_TYPE_TRACE, null, null, false);
+                            Application.MessageTypes.InternalEvent, null, null, false);
                     }
 
 
@@ -61,7 +59,7 @@ namespace NFeServices.WindowsApp
                         XmlNode element = doc.GetElementsByTagName("Root")[0];
 
                         STDout.WriteMessage("abrindo certificado " + certName,
-                            Application.MessageTypes.svcMESSAGE_TYPE_TRACE, null, null, false);
+                            Application.MessageTypes.InternalEvent, null, null, false);
 
                         // Signing is the real test of the certificate: it can only succeed if the
                         // certificate's private key is usable.
@@ -73,13 +71,13 @@ namespace NFeServices.WindowsApp
                         if (doc.GetElementsByTagName("Signature").Count > 0)
                         {
                             string financedMessage = string.Format("o certificado {0} foi aberto com sucesso", certName);
-                            STDout.WriteMessage(financedMessage, Application.MessageTypes.svcMESSAGE_TYPE_TRACE, null, null, false);
+                            STDout.WriteMessage(financedMessage, Application.MessageTypes.InternalEvent, null, null, false);
                             outputMessage(financedMessage, OpenCertificateAsyncMessagesHandlerMessageTypes.Info, messagesHandler);
                         }
                         else
                         {
                             string financedMessage = string.Format("não foi possível determinar a abertura do certificado {0}", certName);
-                            STDout.WriteMessage(financedMessage, Application.MessageTypes.svcMESSAGE_TYPE_TRACE, null, null, false);
+                            STDout.WriteMessage(financedMessage, Application.MessageTypes.InternalEvent, null, null, false);
                             outputMessage(financedMessage, OpenCertificateAsyncMessagesHandlerMessageTypes.Warning, messagesHandler);
                         }
                     }
@@ -93,14 +91,14 @@ namespace NFeServices.WindowsApp
                         {
                             financedMessage = string.Format("[{0}] - {1}", certName, ex.Message);
                         }
-                        STDout.WriteMessage(financedMessage, Application.MessageTypes.svcMESSAGE_TYPE_ERROR, null, null, false);
+                        STDout.WriteMessage(financedMessage, Application.MessageTypes.Critical, null, null, false);
                         outputMessage(financedMessage, OpenCertificateAsyncMessagesHandlerMessageTypes.Warning, messagesHandler);
                     }
                 }
                 catch (Exception ex)
                 {
                     STDout.WriteMessage(string.Format("Erro carregando o certificado {0}: {1}", certName, ex.Message),
-                         Application.MessageTypes.svcMESSAGE_TYPE_ERROR, null, null, false);
+                         Application.MessageTypes.Critical, null, null, false);
                     outputMessage(string.Format("Erro carregando o certificado {0}: {1}", certName, ex.Message), 
                         OpenCertificateAsyncMessagesHandlerMessageTypes.Error, messagesHandler);
                 }

@@ -20,6 +20,7 @@ namespace NFeServices.WindowsApp
         public ConfigWindow()
         {
             InitializeComponent();
+            configGrid.ItemsSource = ConfigDataSource.Properties;
         }
         private void Button_Click(object sender, RoutedEventArgs e)
         {
@@ -34,7 +35,7 @@ namespace NFeServices.WindowsApp
 
                 ConfigurationManager.SaveConfig();
                 STDout.WriteMessage("As configurações foram salvas com sucesso",
-                    MessageTypes.LogInfo);
+                    MessageTypes.Information);
                 bool endPointChanged = ConfigDataSource.isPropertyChanged("EnderecoServidor")
                     || ConfigDataSource.isPropertyChanged("PortaServidor");
                 bool processConfigChanged = ConfigDataSource.isPropertyChanged("HabilitarProtecaoProcesso") ||
@@ -77,17 +78,30 @@ namespace NFeServices.WindowsApp
             catch (Exception ex)
             {
                 STDout.WriteMessage("Falha gravando o arquivo de configurações: " + ex.Message,
-                        MessageTypes.LogError);
+                        MessageTypes.Critical);
                 STDout.WriteMessage("StackTrace: \n" + ex.StackTrace,
-                        MessageTypes.LogDebug);
+                        MessageTypes.DebugData);
                 MessageBox.Show("Falha gravando o arquivo de configurações: " + ex.Message,
                         "Erro",
                         MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
-        private void DataGrid_CellEditEnding(object sender, Microsoft.Windows.Controls.DataGridCellEditEndingEventArgs e)
+        private void DataGrid_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            ConfigurationItem item = e.Row.Item as ConfigurationItem;
+            TextBox editor = e.EditingElement as TextBox;
+            if (e.EditAction != DataGridEditAction.Commit || item == null || editor == null)
+                return;
+
+            // A read-only item, or a value that fails the item's expression, stays in edit mode
+            // until it is corrected or undone with Esc.
+            string error = item.getValidationError(editor.Text);
+            if (error != null)
+            {
+                e.Cancel = true;
+                MessageBox.Show(error + "\nCorrija o valor ou pressione Esc para desfazer a alteração.", "Atenção", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         private void Button_Click_1(object sender, RoutedEventArgs e)
@@ -120,7 +134,7 @@ namespace NFeServices.WindowsApp
                 // A load failure is logged at info level and does not stop the proxy window from
                 // opening with the defaults.
                 STDout.WriteMessage("Não foi possível carregar as configurações de proxy: " + e.Message,
-                        MessageTypes.LogInfo);
+                        MessageTypes.Information);
                 return proxyConfigurations;
             }
 

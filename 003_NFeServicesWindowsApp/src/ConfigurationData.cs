@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Text.RegularExpressions;
 
 namespace NFeServices.WindowsApp
 {
@@ -21,6 +22,19 @@ namespace NFeServices.WindowsApp
         public bool isReadOnly { get; set; }
 
         public ConfigurationItem() { }
+
+        /// <summary>
+        /// Null when newValue may be saved; otherwise why not: the item is read-only, or the value
+        /// fails its non-empty ValidationExpression.
+        /// </summary>
+        internal string getValidationError(string newValue)
+        {
+            if (isReadOnly)
+                return string.Format("A configuração \"{0}\" não pode ser alterada.", FriendlyName);
+            if (!string.IsNullOrEmpty(ValidationExpression) && !Regex.IsMatch(newValue, ValidationExpression))
+                return string.Format("O valor \"{0}\" não é válido para \"{1}\".", newValue, FriendlyName);
+            return null;
+        }
 
         /// <summary>
         /// Each overload chains to the previous one and sets one more field. Fields it does not set

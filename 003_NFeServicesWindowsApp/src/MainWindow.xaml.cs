@@ -8,11 +8,9 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Security.Cryptography.X509Certificates;
 using NFeServices.Application;
-using NFeServices.Classes;
 using Microsoft.Win32;
 using System.IO;
 using System.Diagnostics;
-using NFeServices.Classes.Configuration;
 
 namespace NFeServices.WindowsApp
 {
@@ -88,7 +86,7 @@ namespace NFeServices.WindowsApp
                 registerPerformanceCounters();
 
                 //abre a janela de configurações
-                ConfigWindow cw = new ConfigWindow();
+                ConfigWindow cw = new ConfigWindow() { isFirsTime = true };
 
                 //adiciona a inicialização dos serviços na hora em que a tela de configurações for fechada
                 cw.Closed += (s, a) => { StartApplication(); };
@@ -151,7 +149,7 @@ namespace NFeServices.WindowsApp
             {
                 // A failure is only a warning. Registration usually needs administrator rights,
                 // and the console keeps running without counters.
-                STDout.WriteMessage("Falha na criação dos contadores de performance: " + excep.Message, MessageTypes.warning);               
+                STDout.WriteMessage("Falha na criação dos contadores de performance: " + excep.Message, MessageTypes.Warning);               
             }
         }
 
@@ -220,7 +218,7 @@ namespace NFeServices.WindowsApp
                     }
                     catch(Exception exp1)
                     {
-                        STDout.WriteMessage("Erro carregando plugins: " + exp1, MessageTypes.error);
+                        STDout.WriteMessage("Erro carregando plugins: " + exp1, MessageTypes.Critical);
                     }
                 });
 
@@ -396,7 +394,7 @@ namespace NFeServices.WindowsApp
             }
             catch (Exception exp)
             {
-                STDout.WriteMessage("Falha na verificação dos diretórios do sistema. A ausência do diretório ou a falta de permissão de leitura/escrita pode afetar o funcionamento de algumas funcionalidades do sistema. Foi encontrado o seguinte erro na tentativa de assegurar sua existência: " + exp.Message, MessageTypes.warning);
+                STDout.WriteMessage("Falha na verificação dos diretórios do sistema. A ausência do diretório ou a falta de permissão de leitura/escrita pode afetar o funcionamento de algumas funcionalidades do sistema. Foi encontrado o seguinte erro na tentativa de assegurar sua existência: " + exp.Message, MessageTypes.Warning);
             }
         }
 
@@ -474,7 +472,7 @@ namespace NFeServices.WindowsApp
                     //testa se algum certificado foi encontrado
                     if (certColl == null || certColl.Count == 0)
                     {
-                        STDout.WriteMessage("não foi encontrado nenhum certificado digital registrado nesta estação", MessageTypes.warning);
+                        STDout.WriteMessage("não foi encontrado nenhum certificado digital registrado nesta estação", MessageTypes.Warning);
                     }
                     else
                     {
@@ -487,8 +485,8 @@ namespace NFeServices.WindowsApp
             }
             catch (Exception exp)
             {
-                STDout.WriteMessage("Não foi possível carregar a lista de certificados pois ocorreu o seguinte erro: " + exp.Message, MessageTypes.warning);
-                STDout.WriteMessage("Você pode tentar abrir os certificados manualmente através da lista de certificados (acessível pela opção de menu \"Certificados digitais...\")", MessageTypes.warning);
+                STDout.WriteMessage("Não foi possível carregar a lista de certificados pois ocorreu o seguinte erro: " + exp.Message, MessageTypes.Warning);
+                STDout.WriteMessage("Você pode tentar abrir os certificados manualmente através da lista de certificados (acessível pela opção de menu \"Certificados digitais...\")", MessageTypes.Warning);
             }
         }
 
@@ -724,7 +722,7 @@ namespace NFeServices.WindowsApp
         /// evento disparado quando o serviço escreve uma informação
         /// </summary>
         /// <param name="message"></param>
-        private void STDout_onWriteMessage(string message, MessageTypes messageType = MessageTypes.information, object additionalData = null, string valueToOvewriteDefaultColor = null, bool emphasized = false)
+        private void STDout_onWriteMessage(string message, MessageTypes messageType = MessageTypes.Information, object additionalData = null, string valueToOvewriteDefaultColor = null, bool emphasized = false)
         {
             // A message equal to this exact marker is a control signal, not log text. It clears
             // the log and is never written out itself.

@@ -54,7 +54,7 @@ namespace NFeServices.WindowsApp
             }
             catch (Exception ex)
             {
-                STDout.WriteMessage("Erro obtendo atualizações: " + ex, MessageTypes.Error);
+                STDout.WriteMessage("Erro obtendo atualizações: " + ex, MessageTypes.Critical);
                 if (callback != null)
                     callback(new getUpdatesResponseData { Error = ex });
                 else

@@ -53,7 +53,7 @@ namespace NFeServices.WindowsApp
                 // shuts down.
                 ProccessGuardManager.shutdownGuardianProcess();
                 exitApp(null, null);
-                Application.Current.Shutdown();
+                System.Windows.Application.Current.Shutdown();
             }
         }
 

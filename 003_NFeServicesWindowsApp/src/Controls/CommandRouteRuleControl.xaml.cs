@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using DFSUS = DocFiscalServices.UpdateServices;
+using DFSUS = NFeServices.UpdateServices;
 using System.Windows.Media;
 
 namespace NFeServices.WindowsApp.Controls
@@ -86,7 +86,14 @@ namespace NFeServices.WindowsApp.Controls
                 AddServerGroupWindow addServerGroupWin = new AddServerGroupWindow();
                 addServerGroupWin.Closing += new System.ComponentModel.CancelEventHandler(delegate (object s, System.ComponentModel.CancelEventArgs a)
                 {
-                    
+                    if (addServerGroupWin.DialogResult == true)
+                    {
+                        string desc = addServerGroupWin.descriptionTextBox.Text.Trim() == "" ? "Grupo de servidores" : addServerGroupWin.descriptionTextBox.Text;
+                        if (EndpointRegistered != null)
+                        {
+                            EndpointRegistered(this, new RoutingEndpoint() { Name = desc });
+                        }
+                    }
                 });
                 addServerGroupWin.ShowDialog();
             }
