@@ -106,7 +106,10 @@ namespace NFeServices.Tests
                 Assert.Contains("PortaServidor=11001", File.ReadAllLines(file));
                 // every message kind has its on/off and colour settings
                 foreach (MessageTypes kind in Enum.GetValues(typeof(MessageTypes)))
-                    Assert.NotNull(ConfigDataSource.getPropertyValue(kind + "m") + ConfigDataSource.getPropertyValue(kind + "mc"));
+                {
+                    Assert.NotNull(ConfigDataSource.getPropertyValue(kind + "m"));
+                    Assert.NotNull(ConfigDataSource.getPropertyValue(kind + "mc"));
+                }
 
                 File.WriteAllText(file, "#configproperties\nPortaServidor=12000\nlinha sem separador\nModoProtecao=aviso\n");
                 ConfigurationManager.isFirstTime = false;
@@ -234,8 +237,11 @@ namespace NFeServices.Tests
             Process.Start("chmod", "+x " + executable).WaitForExit();
             try
             {
-                Process watched = Process.Start("sleep", "1");
-                Process guardian = Process.Start(ProccessGuardManager.compileGuardian(), string.Format("{0} \"{1}\" silencioso", watched.Id, executable));
+                string guardianExecutable = ProccessGuardManager.compileGuardian();
+                Process watched = Process.Start("sleep", "2");
+                Process guardian = Process.Start(guardianExecutable, string.Format("{0} \"{1}\" silencioso", watched.Id, executable));
+                Thread.Sleep(1000);
+                Assert.False(watched.HasExited || File.Exists(marker));
                 Assert.True(guardian.WaitForExit(30000));
                 for (int i = 0; i < 100 && !File.Exists(marker); i++) Thread.Sleep(100);
                 Assert.True(File.Exists(marker));
