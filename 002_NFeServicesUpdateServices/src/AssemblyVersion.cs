@@ -1,5 +1,4 @@
 using System;
-using System.Threading;
 
 namespace NFeServices.UpdateServices
 {
@@ -41,14 +40,14 @@ namespace NFeServices.UpdateServices
             {
                 throw new Exception("Formato da versão incorreto.");
             }
-            return decimal.Parse(string.Format("{0}{4}{1}{2}{3}", new object[]
-			{
-				array[0],
-				array[1],
-				array[2],
-				array[3],
-				Thread.CurrentThread.CurrentCulture.NumberFormat.CurrencyDecimalSeparator
-			}));
+            // Each part is a digit group of its own (assembly version parts stay below
+            // 100000), so the parts are compared numerically, one after the other.
+            decimal value = 0;
+            foreach (string part in array)
+            {
+                value = value * 100000 + decimal.Parse(part);
+            }
+            return value;
         }
     }
 }

@@ -106,6 +106,9 @@ namespace NFeServices.Tests
             Assert.True(version.isVersionNewer("V.1.1.9.9"));
             Assert.False(version.isVersionNewer("1.2.0.0"));
             Assert.False(version.isVersionNewer("V.1.3.0.0"));
+            Assert.True(new AssemblyVersion { Version = "1.2.3.10" }.isVersionNewer("1.2.3.4"));
+            Assert.True(new AssemblyVersion { Version = "1.10.0.0" }.isVersionNewer("1.9.0.0"));
+            Assert.False(new AssemblyVersion { Version = "1.2.3.4" }.isVersionNewer("1.2.3.10"));
             Assert.ThrowsAny<Exception>(() => version.isVersionNewer("1.2.0"));
         }
 

@@ -59,8 +59,8 @@ namespace NFeServices.WindowsApp.Controls
                 addServerWin.Closing += new System.ComponentModel.CancelEventHandler(delegate (object s, System.ComponentModel.CancelEventArgs a)
                     {
                         // Closing also runs on cancel; only a true DialogResult registers a
-                        // server. A DialogResult that is still unset would make .Value throw.
-                        if (addServerWin.DialogResult.Value)
+                        // server.
+                        if (addServerWin.DialogResult == true)
                         {
                             string host = addServerWin.hostTextBox.Text;
                             string port = addServerWin.portTextBox.Text;
