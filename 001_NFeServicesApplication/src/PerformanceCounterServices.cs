@@ -169,7 +169,7 @@ namespace NFeServices.Application
                                 SendRequests.Decrement();
                                 break;
                             case ValuePerformanceCounters.SignDocumentsFail:
-                                SignDocumentsFail.RawValue = 0;
+                                SignDocumentsFail.Decrement();
                                 break;
                             case ValuePerformanceCounters.DocumentsTransmitFail:
                                 DocumentsTransmitFail.Decrement();

@@ -3,6 +3,8 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Diagnostics;
 using System;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace NFeServices.Application
 {
@@ -20,7 +22,24 @@ namespace NFeServices.Application
 
         public string UserName { get; set; }
 
+        [XmlIgnore]
         public string Password { get; set; }
+
+        /// <summary>
+        /// Password as proxy.settings holds it: protected for the current Windows user; a password
+        /// saved earlier in plain text is still read.
+        /// </summary>
+        [XmlElement("Password")]
+        public string ProtectedPassword
+        {
+            get { return Password == null ? null : Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(Password), null, DataProtectionScope.CurrentUser)); }
+            set
+            {
+                try { Password = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser)); }
+                catch (FormatException) { Password = value; }
+                catch (CryptographicException) { Password = value; }
+            }
+        }
 
         public void Save()
         {

@@ -6,7 +6,7 @@ namespace NFeServices.Application
     {
         public new string Message { get; set; }
 
-        public SefazException(string message, Exception innerException)
+        public SefazException(string message, Exception innerException) : base(message, innerException)
         {
             this.Message = message;
         }

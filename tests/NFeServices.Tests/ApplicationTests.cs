@@ -94,12 +94,13 @@ namespace NFeServices.Tests
             string settings = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "proxy.settings");
             try
             {
-                new ProxyConfigurations { ProxyMode = ProxyModes.Manual, Address = "proxy.local", Port = 3128, RequiresAuthentication = true, UserName = "u", Password = "p" }.Save();
-                Assert.True(File.Exists(settings));
+                new ProxyConfigurations { ProxyMode = ProxyModes.Manual, Address = "proxy.local", Port = 3128, RequiresAuthentication = true, UserName = "u", Password = "senha-do-proxy" }.Save();
+                Assert.DoesNotContain("senha-do-proxy", File.ReadAllText(settings));
                 WebProxy manual = Assert.IsType<WebProxy>(WebRequest.DefaultWebProxy);
                 Assert.Equal(new Uri("http://proxy.local:3128/"), manual.Address);
                 Assert.True(manual.BypassProxyOnLocal);
                 Assert.Equal("u", ((NetworkCredential)manual.Credentials).UserName);
+                Assert.Equal("senha-do-proxy", ((NetworkCredential)manual.Credentials).Password);
 
                 new ProxyConfigurations { ProxyMode = ProxyModes.Default, Address = "proxy.local", Port = 3128 }.Save();
                 Assert.NotEqual("proxy.local", WebRequest.DefaultWebProxy.GetProxy(new Uri("http://example.com/")).Host);
