@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.IO.Packaging;
 using System.Xml;
@@ -52,11 +53,9 @@ namespace NFeServices.UpdateServices
 		{
 			try
 			{
-				// Changes the process-wide current directory so the relative "./" paths below
-				// resolve inside the folder.
-				Environment.CurrentDirectory = folder;
-				// An empty or missing folder throws and is reported as failure.
-				string[] files = Directory.GetFiles(".", "*.*", SearchOption.AllDirectories);
+				// The "./" paths below are relative to the folder; the process-wide current directory
+				// is left as it is. An empty or missing folder throws and is reported as failure.
+				string[] files = Directory.GetFiles(folder, "*.*", SearchOption.AllDirectories).Select(file => "." + file.Substring(folder.TrimEnd('\\', '/').Length)).ToArray();
 				if (files.Length == 0)
 				{
 					throw new Exception("o diretório informado não existe ou está vazio");
@@ -75,7 +74,7 @@ namespace NFeServices.UpdateServices
 						list.Add("./Package.Descriptor");
 					}
 				}
-				this.CreatePackage(list, packageFileName);
+				this.CreatePackage(list, packageFileName, folder);
 				if (callback != null)
 				{
 					callback(this, new PackageCreationExtractionEventArgs
@@ -240,30 +239,36 @@ namespace NFeServices.UpdateServices
 			});
 		}
 		/// <summary>
-		/// Extracts the descriptor to a temporary file, then deserializes it; DTDs and external
-		/// resolution are disabled while reading.
+		/// Extracts the descriptor to a temporary file, deleted once read, then deserializes it; DTDs
+		/// and external resolution are disabled while reading.
 		/// </summary>
 		public PackageDescriptor getPackageDescriptor(string packageFileName)
 		{
 			string tempFileName = Path.GetTempFileName();
-			this.extractPackageDescriptorFile(packageFileName, tempFileName);
 			XDocument xDocument;
-			using (XmlReader xmlReader = XmlReader.Create(tempFileName, new XmlReaderSettings
+			try
 			{
-				DtdProcessing = DtdProcessing.Prohibit,
-				XmlResolver = null
-			}))
+				this.extractPackageDescriptorFile(packageFileName, tempFileName);
+				using (XmlReader xmlReader = XmlReader.Create(tempFileName, new XmlReaderSettings
+				{
+					DtdProcessing = DtdProcessing.Prohibit,
+					XmlResolver = null
+				}))
+				{
+					xDocument = XDocument.Load(xmlReader);
+				}
+			}
+			finally
 			{
-				xDocument = XDocument.Load(xmlReader);
+				File.Delete(tempFileName);
 			}
 			XmlSerializer xmlSerializer = new XmlSerializer(typeof(PackageDescriptor));
 			return xmlSerializer.Deserialize(xDocument.CreateReader()) as PackageDescriptor;
 		}
 		/// <summary>
-		/// Expects paths relative to the current directory; FileMode.Create replaces any existing
-		/// package file.
+		/// Expects paths relative to folder; FileMode.Create replaces any existing package file.
 		/// </summary>
-		private void CreatePackage(List<string> files, string packageFileName)
+		private void CreatePackage(List<string> files, string packageFileName, string folder)
 		{
 			using (Package package = Package.Open(packageFileName, FileMode.Create))
 			{
@@ -273,14 +278,14 @@ namespace NFeServices.UpdateServices
 					// since Mono's CreatePartUri would keep it as "/./dir/file".
 					Uri partUri = PackUriHelper.CreatePartUri(new Uri(current.Substring(1), UriKind.Relative));
 					PackagePart part = package.CreatePart(partUri, this.GetMimeType(current), CompressionOption.Maximum);
-					using (FileStream fileStream = new FileStream(current, FileMode.Open, FileAccess.Read))
+					using (FileStream fileStream = new FileStream(Path.Combine(folder, current), FileMode.Open, FileAccess.Read))
 					{
 						this.CopyStream(fileStream, part.GetStream());
 						if (this.FilePacked != null)
 						{
 							this.FilePacked(this, new FilePackedExtractedEventArgs
 							{
-								FileName = this.getFullFileName(current)
+								FileName = this.getFullFileName(Path.Combine(folder, current))
 							});
 						}
 					}
@@ -316,7 +321,7 @@ namespace NFeServices.UpdateServices
 		}
 		private string CreateFilenameFromUri(Uri uri, string baseDirectory)
 		{
-			string uriString = uri.ToString();
+			string uriString = Uri.UnescapeDataString(uri.ToString());
 			uriString = uriString.Replace("/", "\\");
 			string text = this.ensurePath(uriString, baseDirectory);
 			return text;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Packaging;
 using System.Threading;
 using NFeServices.UpdateServices;
 using NFeServices.UpdateServices.UpdateWorkflowTypes;
@@ -18,8 +19,8 @@ namespace NFeServices.Tests
             File.WriteAllText(Path.Combine(source, "sub", "b.txt"), "segundo");
             string package = Path.Combine(folder, "pacote.AppUpdate");
             string cwd = Environment.CurrentDirectory;
-            try { new PackageServices().generatePackage(source, package, null, descriptor); }
-            finally { Environment.CurrentDirectory = cwd; }
+            new PackageServices().generatePackage(source, package, null, descriptor);
+            Assert.Equal(cwd, Environment.CurrentDirectory);
             return package;
         }
 
@@ -83,6 +84,14 @@ namespace NFeServices.Tests
             Assert.Equal("segundo", File.ReadAllText(Path.Combine(target, "sub", "b.txt")));
             Assert.Equal(2, extracted.Count);
 
+            // part names escaped as .NET Framework's PackUriHelper writes them
+            string escaped = Path.Combine(folder, "escaped.AppUpdate");
+            using (Package written = Package.Open(escaped, FileMode.Create))
+            using (Stream part = written.CreatePart(new Uri("/sub/c%20%C3%A7.txt", UriKind.Relative), "application/unknown").GetStream())
+                part.WriteByte(65);
+            Assert.True(Wait(cb => services.extractPackageAsync(escaped, target, cb)).Success);
+            Assert.True(File.Exists(Path.Combine(target, "sub", "c ç.txt")));
+
             string single = Path.Combine(folder, "one", "a.txt");
             Assert.True(Wait(cb => services.extractFileFromPackage(package, "a.txt", single, cb)).Success);
             Assert.Equal("primeiro", File.ReadAllText(single));
@@ -121,9 +130,10 @@ namespace NFeServices.Tests
             List<string> ran = new List<string>();
             workflow.AddStep("primeiro", (finished, p) => { ran.Add("primeiro"); finished(null); });
             workflow.AddStep("segundo", (finished, p) => { ran.Add("segundo"); finished(null); }, true);
+            workflow.AddStep("terceiro", (finished, p) => { ran.Add("terceiro"); ThreadPool.QueueUserWorkItem(s => { Thread.Sleep(50); finished(null); }); }, true);
             workflow.WorkflowFinished += (s, e) => ran.Add("fim");
             workflow.RunWorkFlow();
-            Assert.Equal(new[] { "primeiro", "segundo", "fim" }, ran);
+            Assert.Equal(new[] { "primeiro", "segundo", "terceiro", "fim" }, ran);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 namespace NFeServices.UpdateServices.UpdateWorkflowTypes
 {
@@ -22,6 +23,7 @@ namespace NFeServices.UpdateServices.UpdateWorkflowTypes
             if (this.Steps != null && this.Steps.Count > 0)
             {
                 StepFinishedDelegate stepFinishedDelegate = null;
+                AutoResetEvent stepDone = new AutoResetEvent(false);
                 WorkflowStep curStep = this.Steps[0];
                 do
                 {
@@ -36,11 +38,18 @@ namespace NFeServices.UpdateServices.UpdateWorkflowTypes
 							{
 								curStep = curStep.NextStep;
 							}
+							stepDone.Set();
 						};
                     }
-                    // The loop relies on the runner calling the callback before returning; it does
-                    // not wait for steps marked asynchronous.
+                    // A synchronous step's runner calls the callback before returning; for a step
+                    // marked asynchronous the loop waits until its runner calls it.
+                    bool asynchronous = curStep.AsynchronousStep;
+                    stepDone.Reset();
                     stepRunner(stepFinishedDelegate, null);
+                    if (asynchronous)
+                    {
+                        stepDone.WaitOne();
+                    }
                 }
                 while (curStep != null);
                 if (this.WorkflowFinished != null)
