@@ -744,6 +744,10 @@ namespace NFeServices.WindowsApp
                     //imprime no meio do documento a informação que o sinal foi recebido
                     WriteMessageToConsoleOutput("Foi enviado um evento de cleanup pelo cliente\n", "Red", emphasized);
 
+                    //religa o binding, para as mensagens seguintes, se a janela não o desligou ao esconder-se
+                    if (!outputEventDetached)
+                        STDout.onWriteMessage += new STDout.onWriteMessageHandler(STDout_onWriteMessage);
+
                     //força o GC
                     GC.Collect();
                     // This runs a full collection, waits for finalizers, then collects again.

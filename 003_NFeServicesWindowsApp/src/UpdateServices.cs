@@ -99,6 +99,7 @@ namespace NFeServices.WindowsApp
                 if (File.Exists(tempFile))
                 {
                     PackageDescriptor descriptor = XDocument.Load(tempFile).toObject<PackageDescriptor>();
+                    File.Delete(tempFile);
                     // Records where the package came from, so later steps can find the file again.
                     descriptor.PackageLocation = packageFile;
                     return descriptor;
