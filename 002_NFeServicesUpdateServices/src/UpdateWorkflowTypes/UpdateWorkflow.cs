@@ -30,8 +30,8 @@ namespace NFeServices.UpdateServices.UpdateWorkflowTypes
                     WorkflowSetpProcessorDelegate stepRunner = curStep.StepRunner;
                     if (stepFinishedDelegate == null)
                     {
-                       // One shared callback advances to the next step; a runner that never calls
-                       // it makes the same step run again.
+                       // One shared callback advances to the next step; a synchronous step whose
+                       // runner never calls it runs again.
                        stepFinishedDelegate = delegate(StepFinishedEventArgs e)
 						{
 							if (curStep != null)
