@@ -24,26 +24,23 @@ namespace NFeServices.UpdateServices
         /// </summary>
         public bool isVersionNewer(string version)
         {
-            string str = version.Replace("V.", "");
-            string str2 = this.Version.Replace("V.", "");
-            return this.getVersionAsDecimal(str2) > this.getVersionAsDecimal(str);
+            string otherVersion = version.Replace("V.", "");
+            string thisVersion = this.Version.Replace("V.", "");
+            return this.getVersionAsDecimal(thisVersion) > this.getVersionAsDecimal(otherVersion);
         }
         private decimal getVersionAsDecimal(string version)
         {
-            string[] array = version.Split(new char[]
-			{
-				'.'
-			});
+            string[] parts = version.Split('.');
             // Anything other than exactly four dot-separated parts throws, including an empty
             // string.
-            if (array.Length != 4)
+            if (parts.Length != 4)
             {
                 throw new Exception("Formato da versão incorreto.");
             }
             // Each part is a digit group of its own (assembly version parts stay below
             // 100000), so the parts are compared numerically, one after the other.
             decimal value = 0;
-            foreach (string part in array)
+            foreach (string part in parts)
             {
                 value = value * 100000 + decimal.Parse(part);
             }

@@ -15,8 +15,7 @@ namespace NFeServices.UpdateServices
 	public class PackageServices
 	{
 		/// <summary>
-		/// Part name of the descriptor; generatePackage and SaveDescriptor spell the same name
-		/// separately, so keep them in step.
+		/// Part name of the descriptor inside a package.
 		/// </summary>
 		private const string PACKAGE_DESCRIPTOR_URI = "/Package.Descriptor";
 		public event FileUnpackedExtractedEventHandler FileExtracted;
@@ -69,9 +68,9 @@ namespace NFeServices.UpdateServices
 					this.SaveDescriptor(folder, descriptor);
 					// Added only if not already present, since a previous descriptor file in the
 					// folder was already listed.
-					if (list.IndexOf("./Package.Descriptor") == -1)
+					if (list.IndexOf("." + PACKAGE_DESCRIPTOR_URI) == -1)
 					{
-						list.Add("./Package.Descriptor");
+						list.Add("." + PACKAGE_DESCRIPTOR_URI);
 					}
 				}
 				this.CreatePackage(list, packageFileName, folder);
@@ -109,20 +108,20 @@ namespace NFeServices.UpdateServices
 				using (Package package = Package.Open(packageFileName, FileMode.Open, FileAccess.Read))
 				{
 					DirectoryInfo directoryInfo = Directory.CreateDirectory(destinationFolder);
-					foreach (PackagePart current in package.GetParts())
+					foreach (PackagePart part in package.GetParts())
 					{
 						// CreateFilenameFromUri also creates any subfolder the part needs before
 						// the file is created.
-						string text = Path.Combine(directoryInfo.FullName, this.CreateFilenameFromUri(current.Uri, destinationFolder));
-						using (Stream stream = current.GetStream(FileMode.Open, FileAccess.Read))
+						string fileName = Path.Combine(directoryInfo.FullName, this.CreateFilenameFromUri(part.Uri, destinationFolder));
+						using (Stream partStream = part.GetStream(FileMode.Open, FileAccess.Read))
 						{
-							using (Stream stream2 = File.Create(text))
+							using (Stream fileStream = File.Create(fileName))
 							{
 								byte[] buffer = new byte[4096];
 								int count;
-								while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+								while ((count = partStream.Read(buffer, 0, buffer.Length)) > 0)
 								{
-									stream2.Write(buffer, 0, count);
+									fileStream.Write(buffer, 0, count);
 								}
 							}
 						}
@@ -130,7 +129,7 @@ namespace NFeServices.UpdateServices
 						{
 							this.FileExtracted(this, new FileUnpackedExtractedEventArgs
 							{
-								FileName = text
+								FileName = fileName
 							});
 						}
 					}
@@ -180,16 +179,15 @@ namespace NFeServices.UpdateServices
 					}
 					Uri partUri = new Uri(fileToExtract, UriKind.Relative);
 					PackagePart part = package.GetPart(partUri);
-					string text = destinationFileName;
-					using (Stream stream = part.GetStream(FileMode.Open, FileAccess.Read))
+					using (Stream partStream = part.GetStream(FileMode.Open, FileAccess.Read))
 					{
-						using (Stream stream2 = File.Create(text))
+						using (Stream fileStream = File.Create(destinationFileName))
 						{
 							byte[] buffer = new byte[4096];
 							int count;
-							while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+							while ((count = partStream.Read(buffer, 0, buffer.Length)) > 0)
 							{
-								stream2.Write(buffer, 0, count);
+								fileStream.Write(buffer, 0, count);
 							}
 						}
 					}
@@ -197,7 +195,7 @@ namespace NFeServices.UpdateServices
 					{
 						this.FileExtracted(this, new FileUnpackedExtractedEventArgs
 						{
-							FileName = text
+							FileName = destinationFileName
 						});
 					}
 				}
@@ -230,7 +228,7 @@ namespace NFeServices.UpdateServices
 		/// </summary>
 		public void extractPackageDescriptorFile(string packageFileName, string destinationFile)
 		{
-			this.extractFileFromPackage(packageFileName, "/Package.Descriptor", destinationFile, delegate(object s, PackageCreationExtractionEventArgs x)
+			this.extractFileFromPackage(packageFileName, PACKAGE_DESCRIPTOR_URI, destinationFile, delegate(object s, PackageCreationExtractionEventArgs x)
 			{
 				if (!x.Success)
 				{
@@ -272,20 +270,20 @@ namespace NFeServices.UpdateServices
 		{
 			using (Package package = Package.Open(packageFileName, FileMode.Create))
 			{
-				foreach (string current in files)
+				foreach (string file in files)
 				{
 					// "./dir/file" becomes the part URI "/dir/file"; the leading dot is dropped first,
 					// since Mono's CreatePartUri would keep it as "/./dir/file".
-					Uri partUri = PackUriHelper.CreatePartUri(new Uri(current.Substring(1), UriKind.Relative));
-					PackagePart part = package.CreatePart(partUri, this.GetMimeType(current), CompressionOption.Maximum);
-					using (FileStream fileStream = new FileStream(Path.Combine(folder, current), FileMode.Open, FileAccess.Read))
+					Uri partUri = PackUriHelper.CreatePartUri(new Uri(file.Substring(1), UriKind.Relative));
+					PackagePart part = package.CreatePart(partUri, this.GetMimeType(file), CompressionOption.Maximum);
+					using (FileStream fileStream = new FileStream(Path.Combine(folder, file), FileMode.Open, FileAccess.Read))
 					{
 						this.CopyStream(fileStream, part.GetStream());
 						if (this.FilePacked != null)
 						{
 							this.FilePacked(this, new FilePackedExtractedEventArgs
 							{
-								FileName = this.getFullFileName(Path.Combine(folder, current))
+								FileName = this.getFullFileName(Path.Combine(folder, file))
 							});
 						}
 					}
@@ -294,11 +292,11 @@ namespace NFeServices.UpdateServices
 		}
 		private void CopyStream(Stream source, Stream target)
 		{
-			byte[] array = new byte[4096];
+			byte[] buffer = new byte[4096];
 			int count;
-			while ((count = source.Read(array, 0, 4096)) > 0)
+			while ((count = source.Read(buffer, 0, buffer.Length)) > 0)
 			{
-				target.Write(array, 0, count);
+				target.Write(buffer, 0, count);
 			}
 		}
 		private string GetMimeType(string fileName)
@@ -311,11 +309,9 @@ namespace NFeServices.UpdateServices
 		private List<string> translateFileNames(string[] files)
 		{
 			List<string> list = new List<string>();
-			string[] array = files;
-			for (int i = 0; i < array.Length; i++)
+			foreach (string file in files)
 			{
-				string item = array[i];
-				list.Add(item.Replace("\\", "/"));
+				list.Add(file.Replace("\\", "/"));
 			}
 			return list;
 		}
@@ -323,8 +319,7 @@ namespace NFeServices.UpdateServices
 		{
 			string uriString = Uri.UnescapeDataString(uri.ToString());
 			uriString = uriString.Replace("/", "\\");
-			string text = this.ensurePath(uriString, baseDirectory);
-			return text;
+			return this.ensurePath(uriString, baseDirectory);
 		}
 		/// <summary>
 		/// Returns the name relative to baseDirectory, without its leading backslash, after making
@@ -353,13 +348,13 @@ namespace NFeServices.UpdateServices
 		{
 			// Removing the slash gives a plain file name; with the slash Path.Combine would ignore
 			// folder.
-			string text = Path.Combine(folder, "/Package.Descriptor".Replace("/", ""));
-			if (File.Exists(text))
+			string descriptorFile = Path.Combine(folder, PACKAGE_DESCRIPTOR_URI.Replace("/", ""));
+			if (File.Exists(descriptorFile))
 			{
-				File.Delete(text);
+				File.Delete(descriptorFile);
 			}
 			XmlSerializer xmlSerializer = new XmlSerializer(typeof(PackageDescriptor));
-			using (XmlWriter xmlWriter = XmlWriter.Create(text))
+			using (XmlWriter xmlWriter = XmlWriter.Create(descriptorFile))
 			{
 				xmlSerializer.Serialize(xmlWriter, descriptor);
 				xmlWriter.Close();

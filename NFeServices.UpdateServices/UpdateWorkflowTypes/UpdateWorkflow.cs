@@ -86,9 +86,9 @@ namespace NFeServices.UpdateServices.UpdateWorkflowTypes
             this.Steps.Add(workflowStep);
             if (this.Steps.Count > 1)
             {
-                WorkflowStep workflowStep2 = this.Steps[this.Steps.Count - 2];
-                workflowStep.PreviousStep = workflowStep2;
-                workflowStep2.NextStep = workflowStep;
+                WorkflowStep previousStep = this.Steps[this.Steps.Count - 2];
+                workflowStep.PreviousStep = previousStep;
+                previousStep.NextStep = workflowStep;
             }
         }
     }
