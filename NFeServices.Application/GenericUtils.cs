@@ -6,9 +6,6 @@ using System.Text;
 
 namespace NFeServices.Application
 {
-
-    /* HELPERS */
-
     public class GenericUtils
     {
         private static SecureString getSalt()

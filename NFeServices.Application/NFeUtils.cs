@@ -117,7 +117,7 @@ namespace NFeServices.Application
 
                 foreach (XmlNode item in xmlNodesList)
                 {
-                    var healthThreadSw = Stopwatch.StartNew();
+                    var signDurationStopwatch = Stopwatch.StartNew();
                     if (useGenericService)
                     {
                         signXmlElementGen(item as XmlElement, cert, identTag); // assinar o xml
@@ -126,8 +126,8 @@ namespace NFeServices.Application
                     {
                         signXmlElement(item as XmlElement, cert, identTag); // assinar o xml
                     }
-                    healthThreadSw.Stop();
-                    PerformanceCounterServices.IncrementValue(PerformanceCounterServices.ValuePerformanceCounters.SignDocumentDuration, healthThreadSw.ElapsedMilliseconds);
+                    signDurationStopwatch.Stop();
+                    PerformanceCounterServices.IncrementValue(PerformanceCounterServices.ValuePerformanceCounters.SignDocumentDuration, signDurationStopwatch.ElapsedMilliseconds);
                     PerformanceCounterServices.DecrementValue(PerformanceCounterServices.ValuePerformanceCounters.SignDocumentDuration);
                     PerformanceCounterServices.IncrementValue(PerformanceCounterServices.ValuePerformanceCounters.ProcessedDocumentsBatch);
                     processed++;
@@ -248,13 +248,13 @@ namespace NFeServices.Application
             return getCertificateList(false);
         }
 
-        public static X509Certificate2Collection getCertificateList(bool getOutdadeCertificates)
+        public static X509Certificate2Collection getCertificateList(bool getOutdatedCertificates)
         {
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.OpenExistingOnly);
 
             X509Certificate2Collection certificates = null;
-            if (getOutdadeCertificates)
+            if (getOutdatedCertificates)
             {
                 certificates = store.Certificates;
             }
