@@ -70,29 +70,29 @@ namespace NFeServices.WindowsApp
                         // not an error.
                         if (doc.GetElementsByTagName("Signature").Count > 0)
                         {
-                            string financedMessage = string.Format("o certificado {0} foi aberto com sucesso", certName);
-                            STDout.WriteMessage(financedMessage, Application.MessageTypes.InternalEvent, null, null, false);
-                            outputMessage(financedMessage, OpenCertificateAsyncMessagesHandlerMessageTypes.Info, messagesHandler);
+                            string resultMessage = string.Format("o certificado {0} foi aberto com sucesso", certName);
+                            STDout.WriteMessage(resultMessage, Application.MessageTypes.InternalEvent, null, null, false);
+                            outputMessage(resultMessage, OpenCertificateAsyncMessagesHandlerMessageTypes.Info, messagesHandler);
                         }
                         else
                         {
-                            string financedMessage = string.Format("não foi possível determinar a abertura do certificado {0}", certName);
-                            STDout.WriteMessage(financedMessage, Application.MessageTypes.InternalEvent, null, null, false);
-                            outputMessage(financedMessage, OpenCertificateAsyncMessagesHandlerMessageTypes.Warning, messagesHandler);
+                            string resultMessage = string.Format("não foi possível determinar a abertura do certificado {0}", certName);
+                            STDout.WriteMessage(resultMessage, Application.MessageTypes.InternalEvent, null, null, false);
+                            outputMessage(resultMessage, OpenCertificateAsyncMessagesHandlerMessageTypes.Warning, messagesHandler);
                         }
                     }
                     catch (Exception ex)
                     {
-                        string financedMessage = string.Format("Falha na abertura do certificado {0}: {1}", certName, ex.Message);
+                        string resultMessage = string.Format("Falha na abertura do certificado {0}: {1}", certName, ex.Message);
                         // Messages that already start with this prefix are shown as "[name] -
                         // message" instead of being wrapped a second time in "Falha na
                         // abertura...".
                         if (ex.Message.StartsWith("falha na assinatura do documento:") == true)
                         {
-                            financedMessage = string.Format("[{0}] - {1}", certName, ex.Message);
+                            resultMessage = string.Format("[{0}] - {1}", certName, ex.Message);
                         }
-                        STDout.WriteMessage(financedMessage, Application.MessageTypes.Critical, null, null, false);
-                        outputMessage(financedMessage, OpenCertificateAsyncMessagesHandlerMessageTypes.Warning, messagesHandler);
+                        STDout.WriteMessage(resultMessage, Application.MessageTypes.Critical, null, null, false);
+                        outputMessage(resultMessage, OpenCertificateAsyncMessagesHandlerMessageTypes.Warning, messagesHandler);
                     }
                 }
                 catch (Exception ex)

@@ -140,8 +140,7 @@ namespace NFeServices.WindowsApp
         {
             // The name is a new GUID wrapped in braces with a .temporary extension, created inside
             // the temporary folder, which is made if absent.
-            var tempFileName = Path.Combine(ConfigurationManager.getTempDirectory(true), string.Format("{0}{1}{2}.temporary", "{", Guid.NewGuid(), "}"));
-            return tempFileName;
+            return Path.Combine(ConfigurationManager.getTempDirectory(true), string.Format("{0}{1}{2}.temporary", "{", Guid.NewGuid(), "}"));
         }
     }
 }

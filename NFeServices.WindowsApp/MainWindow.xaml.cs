@@ -273,7 +273,7 @@ namespace NFeServices.WindowsApp
                             // Each plugin is inserted at index 0, so the menu lists plugins in
                             // reverse order of PluginData. For example, A, B, C are shown as C, B,
                             // A, above the fixed items.
-                            NoCompMenu.Items.Insert(0, (newItem));
+                            NoCompMenu.Items.Insert(0, newItem);
                         }
                     }
                     else
@@ -778,8 +778,8 @@ namespace NFeServices.WindowsApp
             string messageColor = "Black";
 
             // Both the visibility and the colour of each message type are read from configuration
-            // keys made from the enum name. For example, warning uses "warningm" for the on/off
-            // flag and "warningmc" for the colour. Only the exact text "true" enables a type.
+            // keys made from the enum name. For example, Warning uses "Warningm" for the on/off
+            // flag and "Warningmc" for the colour. Only the exact text "true" enables a type.
             resolveOutputMessage(out canWriteMessage, out  messageColor, messageType);
 
             //SE PODE MESMO ESCREVER...

@@ -53,10 +53,9 @@ namespace NFeServices.WindowsApp
                     length = sender.Receive(buffer);
                     // On a short read only nonzero bytes are kept, which also drops the unfilled
                     // tail of the buffer.
-                    if (length < 1024)
+                    if (length < buffer.Length)
                     {
-                        List<byte> teste = buffer.ToList().FindAll(b => b > 0);
-                        msgReceived.AddRange(teste);
+                        msgReceived.AddRange(buffer.ToList().FindAll(b => b > 0));
                     }
                     else
                         msgReceived.AddRange(buffer);
@@ -100,8 +99,7 @@ namespace NFeServices.WindowsApp
             foreach (string b in byteChars)
                 if (b != "<EOF>" && b != "")
                 {
-                    byte outByte = byte.Parse(b);
-                    bytes.Add(outByte);
+                    bytes.Add(byte.Parse(b));
                 }
             return Encoding.UTF8.GetString(bytes.ToArray());
         }

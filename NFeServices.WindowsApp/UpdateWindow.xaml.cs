@@ -103,7 +103,7 @@ namespace NFeServices.WindowsApp
                                                });
         }
 
-        private void updateCheckButton_Copy_Click(object sender, RoutedEventArgs e)
+        private void openUpdateFileButton_Click(object sender, RoutedEventArgs e)
         {
             System.Windows.Forms.OpenFileDialog dlg = new System.Windows.Forms.OpenFileDialog();
             dlg.Filter = "Arquivos de atualização automática|*.AppUpdate|Arquivos compactados|*.zip|Todos os arquivos|*.*";
@@ -112,11 +112,11 @@ namespace NFeServices.WindowsApp
             {
                 try
                 {
-                    PackageServices sert = new PackageServices();
+                    PackageServices packageServices = new PackageServices();
                     // Used as a validity check: an unreadable package throws here, and the catch
                     // below shows the warning.
-                    sert.getPackageDescriptor(dlg.FileName);
-                    if (sert != null)
+                    packageServices.getPackageDescriptor(dlg.FileName);
+                    if (packageServices != null)
                     {
                         string extension = System.IO.Path.GetExtension(dlg.FileName);
                         string fileToCopy = System.IO.Path.Combine(ConfigurationManager.getUpdatesDirectory(), System.IO.Path.GetFileName(dlg.FileName));

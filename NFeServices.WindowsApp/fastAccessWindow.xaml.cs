@@ -36,7 +36,7 @@ namespace NFeServices.WindowsApp
 
         private void sair_click(object sender, EventArgs e)
         {
-            string sErrorMessage = "\r\n" +
+            string confirmationMessage = "\r\n" +
                 "A falta deste serviço implica na interrupção dos seguintes serviços:\r\n" +
                 "- Assinatura de documentos eletrônicos\r\n" +
                 "- Envio de documentos eletrônicos\r\n" +
@@ -47,7 +47,7 @@ namespace NFeServices.WindowsApp
 
             // Only an explicit Yes shuts down; closing the box returns No and leaves the service
             // running.
-            if (MessageBox.Show(sErrorMessage, "Atenção", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
+            if (MessageBox.Show(confirmationMessage, "Atenção", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
                 // The guardian process is stopped before the windows close and the application
                 // shuts down.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using DFSUS = NFeServices.UpdateServices;
 using System.Windows.Media;
 
 namespace NFeServices.WindowsApp.Controls
